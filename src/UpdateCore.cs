@@ -15,7 +15,9 @@ public class Bootstrap { public string url, sha256, folder; public long size, ex
 public class Release { public int schema; public long revision; public Bootstrap bootstrap; public ReleaseFile[] files; }
 public class Envelope { public string payload, signature; }
 public static class UpdateCore {
- public const string Origin="https://zenvavik.example/", Feed="https://zenvavik.example/downloads/ascension-updates/manifest.json"; public const string PublicKey="<RSAKeyValue><Modulus>5ixOpsCGNl5qq14Pg04r60fjtKLf25uSaWY+qJMIg6+a6hGpuoLqgAk4ATmL5m2Ea6ySiah16OIUq4H+5nC5lTRqwhKdDkpCc5Cjv4BJAx9Mc6paxtEQplmZDRG/jMgRUv/r3tpV6uF4HaNiloJtPKCWJ273H3wfpw3+6ncd0wLsV/kZlD8P4FsfY0kyJhC5XiNmopdExvNTngJweCtxJJlFeegTW4ucgbPAs28HqibXZK8bSTGXRtn84W/2gQvpc5JHa2fU2lwU/RQMsz9yhAjKpD2AEHn9uILptkETdAhAEtHYrN74Pm1IW5b09HjxfSrB1l+FWVy2S1aXiGe3SKog/tRbkrtf0ujCoYcBLCxZmR3Hn4aB9/R/wHT1iZ8hNeThA7XD5MsnA7e/T7qLac7YGwp2FoJQxsRCJ9SObw155BhDCIUcRQRzLxEKkv+JrXja67dslQM+XtWtdEMTZBjm6a1QMsPNgt72JaFlPQFhQl8/E153T0tJlXtQ1hwR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+ public const string Origin="https://zenvavik.example/", Feed="https://zenvavik.example/downloads/ascension-updates/manifest.json";
+ // A test setup may name another verification key in the appSettings key UpdatePublicKey.
+ public static readonly string PublicKey=System.Configuration.ConfigurationManager.AppSettings["UpdatePublicKey"]??"<RSAKeyValue><Modulus>5ixOpsCGNl5qq14Pg04r60fjtKLf25uSaWY+qJMIg6+a6hGpuoLqgAk4ATmL5m2Ea6ySiah16OIUq4H+5nC5lTRqwhKdDkpCc5Cjv4BJAx9Mc6paxtEQplmZDRG/jMgRUv/r3tpV6uF4HaNiloJtPKCWJ273H3wfpw3+6ncd0wLsV/kZlD8P4FsfY0kyJhC5XiNmopdExvNTngJweCtxJJlFeegTW4ucgbPAs28HqibXZK8bSTGXRtn84W/2gQvpc5JHa2fU2lwU/RQMsz9yhAjKpD2AEHn9uILptkETdAhAEtHYrN74Pm1IW5b09HjxfSrB1l+FWVy2S1aXiGe3SKog/tRbkrtf0ujCoYcBLCxZmR3Hn4aB9/R/wHT1iZ8hNeThA7XD5MsnA7e/T7qLac7YGwp2FoJQxsRCJ9SObw155BhDCIUcRQRzLxEKkv+JrXja67dslQM+XtWtdEMTZBjm6a1QMsPNgt72JaFlPQFhQl8/E153T0tJlXtQ1hwR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
  public static System.Web.Script.Serialization.JavaScriptSerializer Json(){return new System.Web.Script.Serialization.JavaScriptSerializer{MaxJsonLength=4194304,RecursionLimit=32};}
  public static string Hash(string path){using(FileStream s=File.OpenRead(path))using(SHA256 h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
  /// <summary>
@@ -37,7 +39,7 @@ public static class UpdateCore {
  /// Path.GetFullPath resolves the path before the prefix test. The trailing separator stops a
  /// sibling such as "C:\Game2" from passing as being inside "C:\Game".
  /// </summary>
- public static string Destination(string root,string relative){SafePath(relative);string full=Path.GetFullPath(Path.Combine(root,relative.Replace('/',Path.DirectorySeparatorChar)));string r=Path.GetFullPath(root).TrimEnd('\\')+"\\";if(!full.StartsWith(r,StringComparison.OrdinalIgnoreCase))throw new UpdateException("Update path is outside the game folder.");
+ public static string Destination(string root,string relative){SafePath(relative);string full=Path.GetFullPath(Path.Combine(root,relative.Replace('/',Path.DirectorySeparatorChar)));string r=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;if(!full.StartsWith(r,StringComparison.OrdinalIgnoreCase))throw new UpdateException("Update path is outside the game folder.");
   // Walks from the target up through every existing ancestor. A junction or symlink anywhere on
   // that chain could redirect writes outside the root even after the prefix test passes.
   for(string cur=full;cur!=null;cur=Path.GetDirectoryName(cur))if((File.Exists(cur)||Directory.Exists(cur))&&(File.GetAttributes(cur)&FileAttributes.ReparsePoint)!=0)throw new UpdateException("Linked game folders are not supported. Choose a normal folder.");return full;}
@@ -88,7 +90,7 @@ public static class UpdateCore {
  /// If the module path of a process cannot be read, the game counts as running whenever
  /// system\L2.exe exists under the root.
  /// </summary>
- public static bool GameRunning(string root){foreach(Process p in Process.GetProcessesByName("L2")){try{string path=p.MainModule.FileName;if(path.StartsWith(root.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))return true;}catch{if(File.Exists(Path.Combine(root,"system","L2.exe")))return true;}finally{p.Dispose();}}return false;}
+ public static bool GameRunning(string root){foreach(Process p in Process.GetProcessesByName("L2")){try{string path=p.MainModule.FileName;if(path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))return true;}catch{if(File.Exists(Path.Combine(root,"system","L2.exe")))return true;}finally{p.Dispose();}}return false;}
  /// <summary>
  /// Swaps each staged file i (stage\i.new) into place, first moving any existing target to
  /// stage\i.old. On any failure, the files already swapped are undone in reverse order: the new

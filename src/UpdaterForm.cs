@@ -23,7 +23,7 @@ public class UpdaterForm : Form {
     private string dataDir;
 
     public UpdaterForm() {
-        root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+        root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         Text = "ZenvaVik Ascension";
         ClientSize = new Size(780, 455);
@@ -38,7 +38,7 @@ public class UpdaterForm : Form {
         Controls.Add(new Label { Text="Your next chapter is almost ready.", Location=new Point(38,132), Size=new Size(680,30), ForeColor=Muted, Font=new Font("Segoe UI",12) });
         var p = new Panel { Location=new Point(36,190), Size=new Size(708,169), BackColor=Color.FromArgb(25,35,28) };
         Controls.Add(p);
-        p.Controls.Add(new Label { Text="CLIENT INSTALLATION & UPDATES", Location=new Point(22,19), Size=new Size(550,20), ForeColor=Gold, Font=new Font("Segoe UI",9,FontStyle.Bold) });
+        p.Controls.Add(new Label { Text="CLIENT INSTALLATION && UPDATES", Location=new Point(22,19), Size=new Size(550,20), ForeColor=Gold, Font=new Font("Segoe UI",9,FontStyle.Bold) });
         status = new Label { Text="Checking for updates...", Location=new Point(22,49), Size=new Size(610,27), Font=new Font("Segoe UI",12) };
         p.Controls.Add(status);
         percent = new Label { Location=new Point(625,52), Size=new Size(61,22), ForeColor=Gold, TextAlign=ContentAlignment.MiddleRight };
@@ -103,7 +103,7 @@ public class UpdaterForm : Form {
         // disk gives 20 + 5 + 1 = 26 GB.
         CheckFree(b.expandedSize + Math.Max(0, b.size - (File.Exists(archive) ? new FileInfo(archive).Length : 0)) + 1024L*1024*1024);
         SetStatus("Downloading the full game...", "First installation. Interrupted downloads can be resumed.", 0);
-        UpdateCore.Download("https://zenvavik.com/" + b.url, archive, b.size, b.sha256, (d,t)=>SetStatus("Downloading the full game...", Bytes(d)+" of "+Bytes(t), (int)(d*100/t)), cancellation.Token);
+        UpdateCore.Download(UpdateCore.Origin + b.url, archive, b.size, b.sha256, (d,t)=>SetStatus("Downloading the full game...", Bytes(d)+" of "+Bytes(t), (int)(d*100/t)), cancellation.Token);
         cancellation.Token.ThrowIfCancellationRequested();
         // The archive is already downloaded and verified here, so stopping while the game runs
         // only defers extraction; the Install button resumes from this point.
@@ -128,9 +128,9 @@ public class UpdaterForm : Form {
             // script in the install folder.
             if (rel.Equals("Ascension.exe", StringComparison.OrdinalIgnoreCase) || rel.Equals("START-ASCENSION.cmd", StringComparison.OrdinalIgnoreCase)) continue;
             string dest = Path.GetFullPath(Path.Combine(root, rel));
-            // The trailing backslash stops a sibling folder whose name begins with the root's name
+            // The trailing separator stops a sibling folder whose name begins with the root's name
             // from passing the prefix test.
-            if (!dest.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) throw new UpdateException("Unsafe installation path.");
+            if (!dest.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new UpdateException("Unsafe installation path.");
             // Every existing ancestor of the target, up to the drive root, is checked for a
             // reparse point, so a linked folder cannot send a move outside the install folder.
             for (string parent = Path.GetDirectoryName(dest); parent != null; parent = Path.GetDirectoryName(parent)) if (Directory.Exists(parent) && (File.GetAttributes(parent) & FileAttributes.ReparsePoint) != 0) throw new UpdateException("Linked installation folders are not supported.");
@@ -183,7 +183,7 @@ public class UpdaterForm : Form {
             for (int i = 0; i < needed.Count; i++) { var f = needed[i]; int number = i + 1;
                 // Staged files are named by list index and fetched by content hash, so duplicate
                 // paths never collide in the stage folder.
-                UpdateCore.Download("https://zenvavik.com/downloads/ascension-updates/files/" + f.sha256 + ".bin", Path.Combine(stage, i + ".new"), f.size, f.sha256, (d,t)=>SetStatus("Downloading update...", "File "+number+" of "+needed.Count+" ... "+f.path, (int)(d*100/t)), cancellation.Token);
+                UpdateCore.Download(UpdateCore.Origin + "downloads/ascension-updates/files/" + f.sha256 + ".bin", Path.Combine(stage, i + ".new"), f.size, f.sha256, (d,t)=>SetStatus("Downloading update...", "File "+number+" of "+needed.Count+" ... "+f.path, (int)(d*100/t)), cancellation.Token);
             }
             cancellation.Token.ThrowIfCancellationRequested();
             if (UpdateCore.GameRunning(root)) throw new ReadyToInstallException("Your updates are downloaded. Close the game, then click Install to apply them.");
