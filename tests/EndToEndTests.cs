@@ -7,7 +7,8 @@ using Xunit;
 
 // Starts the stand-in update service once for the tests that use it; they publish into its site.
 public class UpdateService : IDisposable {
-    public readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..")), Site = CoreTests.NewFolder();
+    public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+    public readonly string Site = CoreTests.NewFolder();
     readonly int pid;
     public UpdateService() { pid = int.Parse(Run(Path.Combine(Repo, "stubs", "update-server", "serve"), "\"" + Site + "\"").Trim()); }
     public void Dispose() { Run("kill", pid.ToString()); }
@@ -34,7 +35,8 @@ public class EndToEndTests {
     // A game folder holding the updater and its config, optionally with the client already in it.
     static string Game(string installedClient) {
         string game = CoreTests.NewFolder();
-        foreach (string f in new[] { "Ascension.exe", "Ascension.exe.config" }) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f), Path.Combine(game, f));
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ascension.exe"), Path.Combine(game, "Ascension.exe"));
+        File.Copy(Path.Combine(UpdateService.Repo, "stubs", "update-server", "Ascension.exe.config"), Path.Combine(game, "Ascension.exe.config"));
         if (installedClient != null) UpdateService.Run("cp", "-r \"" + installedClient + "/.\" \"" + game + "\"");
         return game;
     }
