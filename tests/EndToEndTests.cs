@@ -22,7 +22,6 @@ public class UpdateService : IDisposable {
     }
 
     public string Client() { string client = CoreTests.NewFolder(); Run(Path.Combine(Repo, "stubs", "make-client"), "\"" + client + "\""); return client; }
-    public void Publish(string client, long revision) { Publisher.Publish(client, Site, revision); }
 }
 
 [CollectionDefinition("update service")] public class UpdateServiceCollection : ICollectionFixture<UpdateService> {}
@@ -58,7 +57,7 @@ public class EndToEndTests {
     [Fact]
     public void InstallsTheFullClientAndStartsTheGame() {
         string client = service.Client(), game = Game(null);
-        service.Publish(client, 1);
+        Publisher.Publish(client, service.Site, 1);
         Assert.Null(Updater(game));
         foreach (string f in Directory.GetFiles(client, "*", SearchOption.AllDirectories)) Assert.Equal(File.ReadAllText(f), File.ReadAllText(game + f.Substring(client.Length)));
         Assert.Equal("1", File.ReadAllText(Path.Combine(game, ".ascension", "revision.txt")));
@@ -73,7 +72,7 @@ public class EndToEndTests {
         string client = service.Client(), game = Game(client);
         File.WriteAllText(Path.Combine(client, "system", "Part1.u"), "changed");
         File.WriteAllText(Path.Combine(client, "Textures", "New.utx"), "added");
-        service.Publish(client, 2);
+        Publisher.Publish(client, service.Site, 2);
         Assert.Null(Updater(game));
         Assert.Equal("changed", File.ReadAllText(Path.Combine(game, "system", "Part1.u")));
         Assert.Equal("added", File.ReadAllText(Path.Combine(game, "Textures", "New.utx")));
@@ -84,7 +83,7 @@ public class EndToEndTests {
     public void KeepsTheDownloadWhileTheGameRuns() {
         string client = service.Client(), game = Game(client), part = Path.Combine(game, "system", "Part2.u");
         File.WriteAllText(Path.Combine(client, "system", "Part2.u"), "changed");
-        service.Publish(client, 3);
+        Publisher.Publish(client, service.Site, 3);
         File.Copy("/bin/sleep", Path.Combine(game, "system", "L2"));
         using (Process game2 = Process.Start(new ProcessStartInfo(Path.Combine(game, "system", "L2"), "60") { UseShellExecute = false })) {
             Assert.Contains("ReadyToInstallException", Updater(game));
@@ -97,7 +96,7 @@ public class EndToEndTests {
 
     [Fact]
     public void DownloadResumesAndRefusesAWrongHash() {
-        service.Publish(service.Client(), 1);
+        Publisher.Publish(service.Client(), service.Site, 1);
         string archive = Path.Combine(service.Site, "downloads", "ZenvaVik-Ascension.rar"), part = Path.Combine(CoreTests.NewFolder(), "full-client.rar.part");
         byte[] whole = File.ReadAllBytes(archive);
         File.WriteAllBytes(part, whole.Take(whole.Length / 3).ToArray());
