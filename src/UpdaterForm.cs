@@ -118,7 +118,7 @@ public class UpdaterForm : Form {
         // The pending marker is written before extraction starts, so a run interrupted during
         // extraction or the move loop sends the next run back into Install.
         Directory.CreateDirectory(stage); File.WriteAllText(pending, "Installation in progress.");
-        RunUnrar(unrar, "x -y -o+ -p- -idq \"" + archive + "\" \"" + stage + "\"", false);
+        RunUnrar(unrar, "x -y -o+ -p- -idp \"" + archive + "\" \"" + stage + "\"", false);
         string source = Path.Combine(stage, b.folder);
         if (!File.Exists(Path.Combine(source, "system", "L2.exe"))) throw new UpdateException("The client archive is missing L2.exe.");
         foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)) {
