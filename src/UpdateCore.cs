@@ -18,7 +18,7 @@ public static class UpdateCore {
  public const string Origin="https://zenvavik.example/", Feed="https://zenvavik.example/downloads/ascension-updates/manifest.json";
  // A test setup may name another verification key in the appSettings key UpdatePublicKey.
  public static readonly string PublicKey=System.Configuration.ConfigurationManager.AppSettings["UpdatePublicKey"]??"<RSAKeyValue><Modulus>5ixOpsCGNl5qq14Pg04r60fjtKLf25uSaWY+qJMIg6+a6hGpuoLqgAk4ATmL5m2Ea6ySiah16OIUq4H+5nC5lTRqwhKdDkpCc5Cjv4BJAx9Mc6paxtEQplmZDRG/jMgRUv/r3tpV6uF4HaNiloJtPKCWJ273H3wfpw3+6ncd0wLsV/kZlD8P4FsfY0kyJhC5XiNmopdExvNTngJweCtxJJlFeegTW4ucgbPAs28HqibXZK8bSTGXRtn84W/2gQvpc5JHa2fU2lwU/RQMsz9yhAjKpD2AEHn9uILptkETdAhAEtHYrN74Pm1IW5b09HjxfSrB1l+FWVy2S1aXiGe3SKog/tRbkrtf0ujCoYcBLCxZmR3Hn4aB9/R/wHT1iZ8hNeThA7XD5MsnA7e/T7qLac7YGwp2FoJQxsRCJ9SObw155BhDCIUcRQRzLxEKkv+JrXja67dslQM+XtWtdEMTZBjm6a1QMsPNgt72JaFlPQFhQl8/E153T0tJlXtQ1hwR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
- public static System.Web.Script.Serialization.JavaScriptSerializer Json(){return new System.Web.Script.Serialization.JavaScriptSerializer{MaxJsonLength=4194304,RecursionLimit=32};}
+ public static JavaScriptSerializer Json(){return new JavaScriptSerializer{MaxJsonLength=4194304,RecursionLimit=32};}
  public static string Hash(string path){using(FileStream s=File.OpenRead(path))using(SHA256 h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
  /// <summary>
  /// Only lowercase hex is accepted, matching the output of Hash, so the two strings can be compared
