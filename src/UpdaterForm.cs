@@ -206,7 +206,7 @@ public class UpdaterForm : Form {
         action.Enabled = false;
         action.Text = "Please wait...";
         try {
-            await Task.Run(new Action(Execute));
+            await Task.Run(Execute);
             working = false;
             Close();
         }
